@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+
+namespace OnlineStorage;
+
+/// <summary>
+/// Информация о контенте файла
+/// </summary>
+public class FileContentWithMetadata
+{
+    /// <summary>
+    /// Идентификатор
+    /// </summary>
+    public required Guid Id { get; init; }
+
+    /// <summary>
+    /// Имя файла
+    /// </summary>
+    public required string Name { get; init; }
+
+    /// <summary>
+    /// MIME-тип (может отсутствовать)
+    /// </summary>
+    public required string? MimeType { get; init; }
+
+    /// <summary>
+    /// SHA256 хэш содержимого файла
+    /// </summary>
+    public required byte[] SHA256 { get; init; }
+
+    /// <summary>
+    /// Размер файла
+    /// </summary>
+    public required long Length { get; init; }
+
+    /// <summary>
+    /// Имя приложения (партиция) в котором находится файл
+    /// </summary>
+    public required string ApplicationName { get; init; }
+
+    /// <summary>
+    /// Автор (может отсутствовать)
+    /// </summary>
+    public required string? Creator { get; init; }
+
+    /// <summary>
+    /// Дата создания файла
+    /// </summary>
+    public required DateTime CreationTime { get; init; }
+
+    /// <summary>
+    /// Поток с данными файла
+    /// </summary>
+    public Stream? Stream { get; init; }
+}

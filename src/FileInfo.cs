@@ -1,0 +1,37 @@
+using System;
+
+namespace OnlineStorage;
+
+/// <summary>
+/// Информация о файле
+/// </summary>
+public class FileInfo
+{
+    /// <summary>
+    /// Идентификатор файла
+    /// </summary>
+    public required Guid FileId { get; init; }
+
+    /// <summary>
+    /// Состояние файла
+    /// </summary>
+    /// <remarks>
+    /// Если записи файла не существует физически, то вернётся состояние <see cref="FileState.Unknow"/>
+    /// </remarks>
+    public required FileState State { get; init; }
+
+    /// <summary>
+    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Normal"/>
+    /// </summary>
+    public required FileMetadata? Metadata { get; init; }
+
+    /// <summary>
+    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Deleted"/>
+    /// </summary>
+    public required DeletedFileMetadata? DeletedMetadata { get; init; }
+
+    /// <summary>
+    /// Существует ли файл на диске
+    /// </summary>
+    public required bool PhysicalFileExists { get; init; }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
+using OnlineStorage.Requests;
+
+namespace OnlineStorage.Http.Handlers
+{
+    internal class GetDeletedFilesHandler : OnlineStorageHttpRequestHandler
+    {
+        public override void Map(IEndpointRouteBuilder app, string routePrefix, bool requireAuthorization)
+        {
+            // Served at the prefix plus "deleted", so the prefix must end with a slash.
+            var builders = app.MapGet(routePrefix + "deleted", GetDeletedFiles);
+
+            if (requireAuthorization)
+            {
+                builders.RequireAuthorization();
+            }
+        }
+
+        private static async Task<GetDeletedFilesApiResponse> GetDeletedFiles(
+            [FromQuery(Name = "skip")] int? skip,
+            [FromQuery(Name = "take")] int? take,
+            [FromQuery(Name = "app")]
+            string applicationName,
+            HttpContext context,
+            IOnlineStorage onlineStorage,
+            CancellationToken cancellation)
+        {
+            // The query value or the request headers may supply the application; a blank result is
+            // rejected below.
+            var application = GetApplicationName(applicationName, context.Request);
+
+            if (string.IsNullOrWhiteSpace(application))
+            {
+                throw new BadHttpRequestException(
+                    "Не указан параметр ApplicationName в заголовке.");
+            }
+
+            // A missing, zero or negative take falls back to 100; a negative skip becomes 0. For
+            // example, skip=-5 and take=0 give Skip 0 and Take 100.
+            var resultTake = take ?? 100;
+            var loadRequest = new GetDeletedFilesRequest
+            {
+                RequestedApplication = application,
+                RequestorName = RequestHelper.GetRequestorName(context),
+                RequestTime = GetRequestTime(),
+                Skip = Math.Max(skip ?? 0, 0),
+                Take = resultTake <= 0 ? 100 : resultTake,
+            };
+
+            var loadResponse = await onlineStorage.SendRequest(loadRequest, cancellation);
+
+            return new GetDeletedFilesApiResponse
+            {
+                Files = loadResponse.Files
+            };
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace OnlineStorage.Requests;
+
+/// <summary>
+/// Asks for one page of active files, recording who asked and when.
+/// </summary>
+public class GetFilesRequest : Request<GetFilesResponse>
+{
+    public string RequestedApplication { get; init; }
+    public string RequestorName { get; init; }
+    public DateTime RequestTime { get; init; }
+    public int Skip { get; init; }
+    public int Take { get; init; }
+}

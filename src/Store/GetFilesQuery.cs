@@ -1,0 +1,12 @@
+namespace OnlineStorage.Store;
+
+/// <summary>
+/// Page of active files for one application; Skip rows are passed over, then up to Take rows
+/// returned.
+/// </summary>
+internal class GetFilesQuery
+{
+    public string ApplicationName { get; init; }
+    public int Skip { get; init; }
+    public int Take { get; init; }
+}
