@@ -23,15 +23,15 @@ public class FileInfo
     /// <summary>
     /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Normal"/>
     /// </summary>
-    public required FileMetadata? Metadata { get; init; }
+    public FileMetadata? Metadata { get; init; }
 
     /// <summary>
     /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Deleted"/>
     /// </summary>
-    public required DeletedFileMetadata? DeletedMetadata { get; init; }
+    public DeletedFileMetadata? DeletedMetadata { get; init; }
 
     /// <summary>
     /// Существует ли файл на диске
     /// </summary>
-    public required bool PhysicalFileExists { get; init; }
+    public bool PhysicalFileExists { get; init; }
 }

@@ -40,19 +40,24 @@ public static class ServiceCollectionExtensionMethods
         }
         
         services.AddSingleton<IOnlineStorage, OnlineStorageServer>();
-        services.AddSingleton<IOnlineStorageClient, EmbeddedOnlineStorageClient>();
+        services.AddSingleton<Http.Embedded.IOnlineStorageClient, EmbeddedOnlineStorageClient>();
         
         // The store is built on first resolve; any provider other than PostgreSql uses SQL Server.
         services.AddSingleton<IOnlineStorageStore>(sp =>
         {
             var configuration = sp.GetRequiredService<IOptions<OnlineStorageConfiguration>>();
 
-            if (configuration.Value.DataProvider == DataProviderName.PostgreSql)
+            IOnlineStorageStore store = configuration.Value.DataProvider == DataProviderName.PostgreSql
+                ? new PostgreSqlStore(configuration.Value.ConnectionString)
+                : new SqlServerStore(configuration.Value.ConnectionString);
+
+            // Runs once, as the Use... mappings build the store when the app starts.
+            if (configuration.Value.UpdateDatabaseSchemaOnStartup)
             {
-                return new PostgreSqlStore(configuration.Value.ConnectionString);
+                store.UpdateSchema(CancellationToken.None).GetAwaiter().GetResult();
             }
-            
-            return new SqlServerStore(configuration.Value.ConnectionString);
+
+            return store;
         });
         
         // Form and IIS body limits are both derived from MaxFileSizeInMb in bytes, e.g. 30 MB
@@ -112,6 +117,8 @@ public static class ServiceCollectionExtensionMethods
             : $"{route}/api/v2/files";
         
         var configuration = app.ServiceProvider.GetRequiredService<IOptions<OnlineStorageConfiguration>>();
+        // Builds the store now, so that its schema is updated as the app starts.
+        app.ServiceProvider.GetRequiredService<IOnlineStorageStore>();
             
         var pingPath = string.IsNullOrEmpty(route) ? "ping" : $"{route}/ping";
 
@@ -146,6 +153,8 @@ public static class ServiceCollectionExtensionMethods
         }
         
         var configuration = app.ServiceProvider.GetRequiredService<IOptions<OnlineStorageConfiguration>>();
+        // Builds the store now, so that its schema is updated as the app starts.
+        app.ServiceProvider.GetRequiredService<IOnlineStorageStore>();
             
         var pingPath = string.IsNullOrEmpty(route) ? "ping" : $"{route}/ping";
 

@@ -1,4 +1,3 @@
-using Core.BinaryStorage;
 
 namespace OnlineStorage.Requests
 {

@@ -60,7 +60,7 @@ namespace OnlineStorage.Http.Embedded
             RequestTime = GetCurrentTime()
          };
 
-         return (await _onlineStorage.SendRequest<DownloadFileResponse>(request, cancellationToken)).FileMetadata;
+         return (await _onlineStorage.SendRequest<DownloadFileResponse>(request, cancellationToken))?.FileMetadata;
       }
 
       public async Task<FileInfo> LoadFileInfo(

@@ -107,8 +107,8 @@ internal class UploadFileHandler
             fileMetadata = await _onlineStorage.UploadFile(
                 fileContentStream,
                 requestorName,
-                contentId: null,
-                directoryPath: null,
+                partition: null,
+                applicationName: null,
                 cancellation);
         }
 
@@ -160,8 +160,8 @@ internal class UploadFileHandler
             return await _onlineStorage.UploadFile(
                 file,
                 _requestor,
-                contentId: null,
-                directoryPath: null,
+                partition: null,
+                applicationName: null,
                 cancellation);
         }
     }

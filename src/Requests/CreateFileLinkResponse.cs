@@ -1,0 +1,6 @@
+namespace OnlineStorage.Requests;
+
+public class CreateFileLinkResponse
+{
+    public FileMetadata FileMetadata { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace OnlineStorage.Requests;
+
+public class CreateUploadTicketResponse
+{
+    public Guid UploadTicket { get; init; }
+}

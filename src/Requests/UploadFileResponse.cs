@@ -1,0 +1,6 @@
+namespace OnlineStorage.Requests;
+
+public class UploadFileResponse
+{
+    public FileMetadata FileMetadata { get; init; }
+}
