@@ -13,14 +13,14 @@ namespace OnlineStorage.Http.Embedded;
 internal class UploadFileHandler
 {
     /// <summary>
-    /// Maps POST routePrefix + "/upload". The [AllowAnonymous] on the lambda is overridden only
-    /// when requireAuthorization adds a policy to the builder.
+    /// Maps POST routePrefix + "/upload"; it is open to anonymous callers unless requireAuthorization
+    /// adds a policy to the builder.
     /// </summary>
     public static void Map(IEndpointRouteBuilder app, string routePrefix, bool requireAuthorization)
     {
         RouteHandlerBuilder builder = app.MapPost(
             routePrefix + "/upload",
-            [AllowAnonymous] async (
+            async (
                 HttpContext context,
                 IOnlineStorageClient onlineStorage,
                 IEnumerable<IUploadFileInterceptor> interceptors,
