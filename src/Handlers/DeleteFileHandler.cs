@@ -107,8 +107,8 @@ internal class DeleteFileHandler : IRequestHandler<DeleteFileRequest, DeleteFile
             },
             cancellationToken);
 
-        // A file with zero length is skipped and left untouched.
-        if (fileInfo.Length == 0)
+        // An id with no active record, or a file with zero length, is skipped and left untouched.
+        if (fileInfo == null || fileInfo.Length == 0)
         {
             return;
         }
