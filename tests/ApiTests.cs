@@ -13,11 +13,13 @@ public class ApiTests
 {
     private const string Api = StorageHost.Api;
 
-    [Fact]
-    public async Task Ping_answers_ready()
+    [Theory]
+    [InlineData("storage/ping")]
+    [InlineData("files/ping")]
+    public async Task Ping_of_the_api_and_of_the_embedded_routes_answers_ready(string url)
     {
         await using var host = await StorageHost.Start();
-        Assert.Equal("Ready", await host.Client.GetStringAsync("storage/ping"));
+        Assert.Equal("Ready", await host.Client.GetStringAsync(url));
     }
 
     [Fact]

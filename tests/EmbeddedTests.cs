@@ -13,13 +13,6 @@ namespace OnlineStorage.Tests;
 public class EmbeddedTests
 {
     [Fact]
-    public async Task Ping_answers_ready()
-    {
-        await using var host = await StorageHost.Start();
-        Assert.Equal("Ready", await host.Client.GetStringAsync("files/ping"));
-    }
-
-    [Fact]
     public async Task Upload_returns_the_new_id_and_view_download_and_static_serve_the_file()
     {
         await using var host = await StorageHost.Start();
