@@ -108,15 +108,10 @@ internal abstract class DbOnlineStorageStore : IOnlineStorageStore
     public async Task DeleteFile(DeleteFileQuery query, CancellationToken cancellationToken)
     {
         var parameters = new { query.FileId, ApplicationName = query.RequestedApplication, Deleter = query.RequestorName, DeletionTime = query.RequestTime };
-        await InTransaction(async (connection, transaction) =>
-        {
-            await connection.ExecuteAsync(Command(
-                $"INSERT INTO OnlineStorageDeletedFiles ({DeletedFileColumns}) SELECT {FileColumns}, @Deleter, @DeletionTime FROM OnlineStorageFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
-                parameters, transaction, cancellationToken));
-            return await connection.ExecuteAsync(Command(
-                "DELETE FROM OnlineStorageFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
-                parameters, transaction, cancellationToken));
-        }, cancellationToken);
+        await MoveRow(
+            $"INSERT INTO OnlineStorageDeletedFiles ({DeletedFileColumns}) SELECT {FileColumns}, @Deleter, @DeletionTime FROM OnlineStorageFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
+            "DELETE FROM OnlineStorageFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
+            parameters, cancellationToken);
     }
 
     public async Task<List<FileEntity>> FindDuplicates(FindDuplicatesQuery query, CancellationToken cancellationToken)
@@ -164,18 +159,12 @@ internal abstract class DbOnlineStorageStore : IOnlineStorageStore
         return entities.ToList();
     }
 
-    public Task<bool> RestoreDeletedFile(RestoreDeletedFileQuery query, CancellationToken cancellationToken)
+    public async Task<bool> RestoreDeletedFile(RestoreDeletedFileQuery query, CancellationToken cancellationToken)
     {
-        var parameters = new { query.FileId, query.ApplicationName };
-        return InTransaction(async (connection, transaction) =>
-        {
-            await connection.ExecuteAsync(Command(
-                $"INSERT INTO OnlineStorageFiles ({FileColumns}) SELECT {FileColumns} FROM OnlineStorageDeletedFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
-                parameters, transaction, cancellationToken));
-            return await connection.ExecuteAsync(Command(
-                "DELETE FROM OnlineStorageDeletedFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
-                parameters, transaction, cancellationToken)) > 0;
-        }, cancellationToken);
+        return await MoveRow(
+            $"INSERT INTO OnlineStorageFiles ({FileColumns}) SELECT {FileColumns} FROM OnlineStorageDeletedFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
+            "DELETE FROM OnlineStorageDeletedFiles WHERE Id = @FileId AND ApplicationName = @ApplicationName",
+            new { query.FileId, query.ApplicationName }, cancellationToken) > 0;
     }
 
     public Task<PurgeDeletedFileResult> PurgeDeletedFile(PurgeDeletedFileQuery query, CancellationToken cancellationToken)
@@ -203,6 +192,16 @@ internal abstract class DbOnlineStorageStore : IOnlineStorageStore
 
     private static CommandDefinition Command(string sql, object? parameters, DbTransaction? transaction, CancellationToken cancellationToken) =>
         new(sql, parameters, transaction, cancellationToken: cancellationToken);
+
+    /// <summary>
+    /// Copies a row into the other table and deletes it from its own, in one transaction; returns the rows deleted.
+    /// </summary>
+    private Task<int> MoveRow(string insertSql, string deleteSql, object parameters, CancellationToken cancellationToken) =>
+        InTransaction(async (connection, transaction) =>
+        {
+            await connection.ExecuteAsync(Command(insertSql, parameters, transaction, cancellationToken));
+            return await connection.ExecuteAsync(Command(deleteSql, parameters, transaction, cancellationToken));
+        }, cancellationToken);
 
     private async Task<T> InTransaction<T>(Func<DbConnection, DbTransaction, Task<T>> action, CancellationToken cancellationToken)
     {
