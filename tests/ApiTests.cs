@@ -121,6 +121,11 @@ public class ApiTests
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"{Api}static/{id}.js")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"{Api}static/{id}/other.css")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"{Api}static/{Guid.NewGuid()}.css")).StatusCode);
+        var otherApplication = await host.Send(HttpMethod.Get, $"{Api}static/{id}.css", null, ("ApplicationName", "Other" + host.App));
+        Assert.Equal(HttpStatusCode.NotFound, otherApplication.StatusCode);
+
+        await host.StorageClient.DeleteFile(id, "tester");
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"{Api}static/{id}.css")).StatusCode);
     }
 
     [Fact]

@@ -31,10 +31,12 @@ internal class DeleteFileHandler : IRequestHandler<DeleteFileRequest, DeleteFile
             if (_configuration.Value?.DisableSoftFilesDelete ?? false)
             {
                 await DeleteActiveFile(request, cancellationToken);
+                Http.Handlers.StaticFileHandler.RemoveFromCache(request.FileId);
                 return new DeleteFileResponse();
             }
 
             await SoftDeleteFile(request, cancellationToken);
+            Http.Handlers.StaticFileHandler.RemoveFromCache(request.FileId);
             return new DeleteFileResponse();
         }
         catch (Exception exception)

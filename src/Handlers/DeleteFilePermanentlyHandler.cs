@@ -59,6 +59,7 @@ internal class DeleteFilePermanentlyHandler : IRequestHandler<DeleteFilePermanen
             }
 
             await DeleteActiveFile(request, activeFile, cancellationToken);
+            Http.Handlers.StaticFileHandler.RemoveFromCache(request.FileId);
             return new DeleteFilePermanentlyResponse();
         }
         catch (Exception ex)

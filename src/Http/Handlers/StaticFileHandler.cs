@@ -45,7 +45,22 @@ namespace OnlineStorage.Http.Handlers
             );
         }
 
-        private static readonly ConcurrentDictionary<Guid, DownloadFileResponse?> _responseCache = new ConcurrentDictionary<Guid, DownloadFileResponse?>();
+        /// <summary>
+        /// Responses by file id and the application asked for, as the storage checks it; a file's
+        /// entries go when it is deleted.
+        /// </summary>
+        private static readonly ConcurrentDictionary<(Guid FileId, string? Application), DownloadFileResponse?> _responseCache = new ConcurrentDictionary<(Guid FileId, string? Application), DownloadFileResponse?>();
+
+        /// <summary>
+        /// Drops the cached responses of a file, so that one deleted is no longer served.
+        /// </summary>
+        internal static void RemoveFromCache(Guid fileId)
+        {
+            foreach (var key in _responseCache.Keys.Where(x => x.FileId == fileId))
+            {
+                _responseCache.TryRemove(key, out _);
+            }
+        }
 
         public static async Task<IResult> GeStaticFile(
             Guid fileId, string fileName,
@@ -53,7 +68,8 @@ namespace OnlineStorage.Http.Handlers
             IContentTypeProvider contentTypeProvider,
             CancellationToken cancellation)
         {
-            if (!_responseCache.TryGetValue(fileId, out var response))
+            var cacheKey = (fileId, GetApplicationName(null, context.Request));
+            if (!_responseCache.TryGetValue(cacheKey, out var response))
             {
                 var request = new DownloadFileRequest
                 {
@@ -67,7 +83,7 @@ namespace OnlineStorage.Http.Handlers
 
                 if (response != null)
                 {
-                    _responseCache[fileId] = response;
+                    _responseCache[cacheKey] = response;
                 }
             }
             
@@ -110,7 +126,8 @@ namespace OnlineStorage.Http.Handlers
 
             var ext = Path.GetExtension(fileName);
 
-            if (!_responseCache.TryGetValue(fileId, out var response))
+            var cacheKey = (fileId, GetApplicationName(null, context.Request));
+            if (!_responseCache.TryGetValue(cacheKey, out var response))
             {
                 var request = new DownloadFileRequest
                 {
@@ -124,7 +141,7 @@ namespace OnlineStorage.Http.Handlers
 
                 if (response != null)
                 {
-                    _responseCache[fileId] = response;
+                    _responseCache[cacheKey] = response;
                 }
             }
 
