@@ -44,8 +44,8 @@ internal class PathService : IPathService
         }
         else
         {
-            // Trimming and the character check keep the application name a single folder name, so
-            // it cannot add path separators.
+            // Trimming and the checks keep the application name a single folder name below the
+            // storage root, so it cannot add path separators or climb out.
             var applicationName = GuardApplicationName(application ?? _defaultApplication);
             filePath = Path.Combine(_fileStoragePath!, applicationName);
         }
@@ -87,7 +87,8 @@ internal class PathService : IPathService
             throw new ArgumentException("ApplicationName не может быть пустым", nameof(applicationName));
         }
             
-        if (applicationName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        // The parent folder marker is no invalid character, yet it would climb above the storage root.
+        if (applicationName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || applicationName == "..")
         {
             throw new ArgumentException("ApplicationName содержит недопустимые символы", nameof(applicationName));
         }

@@ -36,6 +36,7 @@ public class PathServiceTests
         Assert.Throws<ArgumentException>(() => Service().BuildFilePath(Id, "a.txt", "Unknown", "App"));
         Assert.Throws<ArgumentException>(() => Service().BuildFilePath(Id, "a.txt", null, "  "));
         Assert.Throws<ArgumentException>(() => Service().BuildFilePath(Id, "a.txt", null, "a/b"));
+        Assert.Throws<ArgumentException>(() => Service().BuildFilePath(Id, "a.txt", null, ".."));
         Assert.Throws<OnlineStorageException>(() => Service("/" + new string('d', 220)).BuildFilePath(Id, "a.txt", null, "App"));
     }
 }
