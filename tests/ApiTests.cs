@@ -57,7 +57,7 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task Chunked_upload_appends_each_chunk_in_order()
+    public async Task Chunked_upload_appends_each_chunk_in_order_and_a_whole_one_under_a_ticket_replaces_the_file()
     {
         await using var host = await StorageHost.Start();
         var id = Guid.NewGuid();
@@ -69,6 +69,13 @@ public class ApiTests
         Assert.Equal(4, (long)first["fileMetadata"]!["length"]);
         Assert.Equal(7, (long)second["fileMetadata"]!["length"]);
         Assert.Equal("one,two", Encoding.UTF8.GetString(await host.Download(id)));
+
+        var whole = Guid.NewGuid();
+        var wholeTicket = await StartUpload(host, whole, "log.txt", allowAppend: false);
+        await UploadChunk(host, whole, wholeTicket, "a longer text");
+        await host.StorageClient.DeleteFile(whole, "tester");
+        await UploadChunk(host, whole, wholeTicket, "short");
+        Assert.Equal("short", Encoding.UTF8.GetString(await host.Download(whole)));
     }
 
     [Fact]

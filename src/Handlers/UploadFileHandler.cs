@@ -104,10 +104,9 @@ internal class UploadFileHandler : IRequestHandler<UploadFileRequest, UploadFile
 
             // создаем файл и загружаем в него данные из запроса
             var source = request.FileStream;
-            // OpenWrite does not truncate, so a longer file already at this path would keep
-            // trailing bytes. BuildVirtualUploadTicket rejects an existing path only for
-            // ticketless uploads.
-            using (var target = File.OpenWrite(fullPath))
+            // Create truncates, so a longer file already at this path keeps no trailing bytes.
+            // BuildVirtualUploadTicket rejects an existing path only for ticketless uploads.
+            using (var target = File.Create(fullPath))
             {
                 using (var hashAlgorithm = SHA256.Create())
                 using (var cryptoStream = new CryptoStream(target, hashAlgorithm, CryptoStreamMode.Write))
