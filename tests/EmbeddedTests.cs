@@ -45,6 +45,10 @@ public class EmbeddedTests
         Assert.True(again.IsSuccessStatusCode);
         Assert.Equal(FileState.RecycleBin, (await host.StorageClient.LoadFileInfo(id, "tester")).State);
         Assert.Single(host.StoredFiles());
+
+        var empty = await Upload(host, [], "e.bin");
+        await host.Client.PostAsJsonAsync("files/delete", new { id = empty });
+        Assert.Equal(FileState.RecycleBin, (await host.StorageClient.LoadFileInfo(empty, "tester")).State);
     }
 
     [Fact]

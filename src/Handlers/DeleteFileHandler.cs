@@ -109,8 +109,8 @@ internal class DeleteFileHandler : IRequestHandler<DeleteFileRequest, DeleteFile
             },
             cancellationToken);
 
-        // An id with no active record, or a file with zero length, is skipped and left untouched.
-        if (fileInfo == null || fileInfo.Length == 0)
+        // An id with no active record is skipped.
+        if (fileInfo == null)
         {
             return;
         }
