@@ -108,6 +108,9 @@ public class ApiTests
         Assert.Equal(Convert.ToBase64String(SHA256.HashData(content)), download.Headers.GetValues("SHA256").Single());
         Assert.True(download.Headers.Contains("CreationTime"));
         Assert.Equal(content, await download.Content.ReadAsByteArrayAsync());
+        var byName = await host.StorageClient.UploadFile(ClientTests.File("n.txt", "named"), "Иван", null);
+        var named = await host.Client.GetAsync($"{Api}download?id={byName.Id}&app={host.App}");
+        Assert.Equal("Иван", Uri.UnescapeDataString(named.Headers.GetValues("Creator").Single()));
 
         var view = await host.Client.GetAsync($"{Api}view?id={id}&app={host.App}");
         Assert.Equal("inline", view.Content.Headers.ContentDisposition!.DispositionType);

@@ -79,8 +79,8 @@ namespace OnlineStorage.Http.Handlers
                 };
             }
 
-            context.Response.Headers["ApplicationName"] = downloadResponse.FileMetadata.ApplicationName;
-            context.Response.Headers["Creator"] = downloadResponse.FileMetadata.Creator;
+            context.Response.Headers["ApplicationName"] = HeaderValue(downloadResponse.FileMetadata.ApplicationName);
+            context.Response.Headers["Creator"] = HeaderValue(downloadResponse.FileMetadata.Creator);
             // Invariant culture keeps the time format the same whatever the server's locale.
             context.Response.Headers["CreationTime"] =
                 downloadResponse.FileMetadata.CreationTime.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -93,5 +93,11 @@ namespace OnlineStorage.Http.Handlers
                 downloadResponse.FileMetadata.MimeType,
                 downloadResponse.FileMetadata.Name);
         }
+
+        /// <summary>
+        /// A header carries only ASCII, so a value with other characters goes out percent-encoded as UTF-8.
+        /// </summary>
+        private static string HeaderValue(string value) =>
+            value == null || System.Text.Ascii.IsValid(value) ? value : Uri.EscapeDataString(value);
     }
 }
