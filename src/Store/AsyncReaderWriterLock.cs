@@ -63,6 +63,9 @@ namespace OnlineStorage.Store
         /// </summary>
         public void ReleaseReadLock()
         {
+            // Taken while this reader still counts, so it is the source of the reads in progress and
+            // not one that a reader entering after the count reaches zero creates.
+            var readsCompletionSource = _readsCompletionSource;
             //Уменьшение и сравнение монопольными операциями
             int value = Interlocked.Decrement(ref _readsCount);
 
@@ -80,9 +83,9 @@ namespace OnlineStorage.Store
             {
                 //Завершение задачи используется для вывода задачи из состояния ожидания
                 //При следующей попытке чтения создаётся новая задача и количество становится 1
-                _readsCompletionSource.SetResult();
-                // Cleared so the next first reader creates a new completion source.
-                _readsCompletionSource = null;
+                readsCompletionSource.SetResult();
+                // Cleared unless a new first reader has already replaced it.
+                Interlocked.CompareExchange(ref _readsCompletionSource, null, readsCompletionSource);
             }
         }
 
