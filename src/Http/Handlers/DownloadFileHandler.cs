@@ -50,10 +50,10 @@ namespace OnlineStorage.Http.Handlers
             var downloadResponse =
                 await onlineStorage.SendRequest(downloadRequest, cancellation);
 
-            // A null response yields an empty 200 rather than a 404.
+            // A file that is not found gives 404.
             if (downloadResponse == null)
             {
-                return Results.Ok();
+                return Results.NotFound();
             }
 
             // The stored MIME type is replaced by one guessed from the file name's extension,

@@ -150,7 +150,7 @@ namespace OnlineStorage.Http.Handlers
                 return Results.NotFound();
             }
 
-            if (!string.IsNullOrEmpty(ext) && Path.GetExtension(response.FileMetadata.Name) != ext)
+            if (!string.IsNullOrEmpty(ext) && !string.Equals(Path.GetExtension(response.FileMetadata.Name), ext, StringComparison.OrdinalIgnoreCase))
             {
                 return Results.NotFound();
             }
