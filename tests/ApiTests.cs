@@ -76,6 +76,9 @@ public class ApiTests
         await host.StorageClient.DeleteFile(whole, "tester");
         await UploadChunk(host, whole, wholeTicket, "short");
         Assert.Equal("short", Encoding.UTF8.GetString(await host.Download(whole)));
+        await host.StorageClient.DeleteFile(whole, "tester");
+        await UploadChunk(host, whole, wholeTicket, "short");
+        Assert.Equal("short", Encoding.UTF8.GetString(await host.Download(whole)));
     }
 
     [Fact]

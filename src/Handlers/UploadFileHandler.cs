@@ -140,13 +140,15 @@ internal class UploadFileHandler : IRequestHandler<UploadFileRequest, UploadFile
                             SHA256 = entity.SHA256
                         }, 
                         cancellationToken);
-                    // The lookup runs before the insert, so this record cannot match itself. The
-                    // first match's path becomes the shared physical location.
+                    // The lookup runs before the insert, so this record cannot match itself, but a
+                    // recycled record of the same id can. The first match's path becomes the shared
+                    // physical location.
                     var linkedEntity = linkedEntities.FirstOrDefault();
 
                     await _store.InsertFile(entity, (linkedEntity ?? entity).FilePath, cancellationToken);
 
-                    if (linkedEntity != null)
+                    // A match at this very path already holds the bytes just written, which stay.
+                    if (linkedEntity != null && linkedEntity.FilePath != entity.FilePath)
                     {
                         // If the shared copy's file is missing, the new upload replaces it at that
                         // path. Otherwise the new file is a redundant copy.
