@@ -34,7 +34,7 @@ internal class StaticFileHandler
                 IOptions<OnlineStorageConfiguration> configuration,
                 IContentTypeProvider contentTypeProvider,
                 CancellationToken cancellation) =>
-                await OnlineStorage.Http.Handlers.StaticFileHandler.GeStaticFile(
+                await OnlineStorage.Http.Handlers.StaticFileHandler.GetStaticFile(
                     fileName,
                     context,
                     onlineStorage,
@@ -55,7 +55,7 @@ internal class StaticFileHandler
                 IOnlineStorage onlineStorage,
                 IContentTypeProvider contentTypeProvider,
                 CancellationToken cancellation) =>
-                await OnlineStorage.Http.Handlers.StaticFileHandler.GeStaticFile(
+                await OnlineStorage.Http.Handlers.StaticFileHandler.GetStaticFile(
                     fileId,
                     fileName,
                     context,

@@ -30,7 +30,7 @@ namespace OnlineStorage.Http.Handlers
                     HttpContext context, IOnlineStorage onlineStorage,
                     IContentTypeProvider contentTypeProvider,
                     CancellationToken cancellation) =>
-                    await GeStaticFile(fileName, context, onlineStorage, contentTypeProvider, cancellation)
+                    await GetStaticFile(fileName, context, onlineStorage, contentTypeProvider, cancellation)
             );
 
             app.MapGet(
@@ -41,7 +41,7 @@ namespace OnlineStorage.Http.Handlers
                     HttpContext context, IOnlineStorage onlineStorage,
                     IContentTypeProvider contentTypeProvider,
                     CancellationToken cancellation) =>
-                    await GeStaticFile(fileId, fileName, context, onlineStorage, contentTypeProvider, cancellation)
+                    await GetStaticFile(fileId, fileName, context, onlineStorage, contentTypeProvider, cancellation)
             );
         }
 
@@ -62,7 +62,7 @@ namespace OnlineStorage.Http.Handlers
             }
         }
 
-        public static async Task<IResult> GeStaticFile(
+        public static async Task<IResult> GetStaticFile(
             Guid fileId, string fileName,
             HttpContext context, IOnlineStorage onlineStorage,
             IContentTypeProvider contentTypeProvider,
@@ -113,7 +113,7 @@ namespace OnlineStorage.Http.Handlers
                 enableRangeProcess);
         }
 
-        public static async Task<IResult> GeStaticFile(
+        public static async Task<IResult> GetStaticFile(
             string fileName,
             HttpContext context, IOnlineStorage onlineStorage,
             IContentTypeProvider contentTypeProvider,
