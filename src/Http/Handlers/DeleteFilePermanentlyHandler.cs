@@ -45,7 +45,7 @@ namespace OnlineStorage.Http.Handlers
                     "Не указан параметр ApplicationName в заголовке.");
             }
 
-            var downloadRequest = new DeleteFilePermanentlyRequest
+            var deleteRequest = new DeleteFilePermanentlyRequest
             {
                 FileId = fileId,
                 RequestedApplication = application,
@@ -54,7 +54,7 @@ namespace OnlineStorage.Http.Handlers
             };
 
             // Nothing is returned to the caller; success shows only as an empty response.
-            await onlineStorage.SendRequest(downloadRequest, cancellation);
+            await onlineStorage.SendRequest(deleteRequest, cancellation);
         }
     }
 }
