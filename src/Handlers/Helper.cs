@@ -14,11 +14,11 @@ internal static class Helper
     public static string CreateFileDirectory(string filePath)
     {
         // строим путь к файлу и при необходимости создаем недостающие папки
-        var fulPath = Path.GetDirectoryName(filePath) ?? throw new ArgumentException("Не удалось построить путь до файла");
+        var directoryPath = Path.GetDirectoryName(filePath) ?? throw new ArgumentException("Не удалось построить путь до файла");
 
-        if (!Directory.Exists(fulPath))
+        if (!Directory.Exists(directoryPath))
         {
-            Directory.CreateDirectory(fulPath);
+            Directory.CreateDirectory(directoryPath);
         }
 
         return filePath;
