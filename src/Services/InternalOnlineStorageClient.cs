@@ -130,7 +130,7 @@ namespace OnlineStorage.Services
             // with the stream.
             var createTicketResult = await _onlineStorage.SendRequest<CreateUploadTicketResponse>(request, cancellationToken);
 
-            UploadFileRequest request2 = new ()
+            UploadFileRequest uploadRequest = new ()
             {
                 FileId = fileId,
 
@@ -139,9 +139,9 @@ namespace OnlineStorage.Services
                 FileStream = file.Stream
             };
 
-            UploadFileResponse response2 = await _onlineStorage.SendRequest<UploadFileResponse>(request2, cancellationToken);
+            UploadFileResponse uploadResponse = await _onlineStorage.SendRequest<UploadFileResponse>(uploadRequest, cancellationToken);
 
-            return response2.FileMetadata;
+            return uploadResponse.FileMetadata;
         }
 
         /// <summary>
