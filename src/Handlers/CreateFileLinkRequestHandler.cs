@@ -33,7 +33,7 @@ internal class CreateFileLinkRequestHandler :
             // LoadFile is scoped by application, requestor and time; a file not visible under that
             // scope is reported as missing, which the outer catch wraps into
             // OnlineStorageException.
-            var linkedFileInfo = await _store.LoadFile(
+            var linkedEntity = await _store.LoadFile(
                 new LoadFileQuery
                 {
                     FileId = request.LinkedFileId,
@@ -43,8 +43,6 @@ internal class CreateFileLinkRequestHandler :
                 },
                 cancellationToken)
                 ?? throw new Exception($"Линкуемый файл c идентификатором '{request.LinkedFileId}' не найден");
-
-            var linkedEntity = linkedFileInfo;
 
             // With no new name given, the link keeps the source file's name.
             var fileName = request.FileName ?? linkedEntity.Name;
@@ -81,12 +79,10 @@ internal class CreateFileLinkRequestHandler :
             // content.
             await _store.InsertFile(entity, linkedEntity.FilePath, cancellationToken);
 
-            var response = new CreateFileLinkResponse
+            return new CreateFileLinkResponse
             {
                 FileMetadata = entity.ToFileMetadata()
             };
-
-            return response;
         }
         catch (OnlineStorageException)
         {
