@@ -115,8 +115,7 @@ internal class DeleteFileHandler : IRequestHandler<DeleteFileRequest, DeleteFile
             return;
         }
 
-        var query = ConvertToQuery(request);
-        await _store.DeleteFile(query, cancellationToken);
+        await _store.DeleteFile(ConvertToQuery(request), cancellationToken);
     }
 
     /// <summary>

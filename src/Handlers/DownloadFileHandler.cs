@@ -31,8 +31,7 @@ internal class DownloadFileHandler : IRequestHandler<DownloadFileRequest, Downlo
 	{
 		try
 		{
-			var query = ConvertToQuery(request);
-			var entity = await _store.LoadFile(query, cancellationToken);
+			var entity = await _store.LoadFile(ConvertToQuery(request), cancellationToken);
 
 			if (!IsValidEntity(entity))
 			{

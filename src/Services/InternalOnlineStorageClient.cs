@@ -58,7 +58,7 @@ namespace OnlineStorage.Services
 
             // The returned Stream is opened here and handed to the caller, who owns it and must
             // dispose it.
-            FileContentWithMetadata content = new()
+            return new FileContentWithMetadata()
             {
                 Id = fileId,
                 Name = result.FileMetadata.Name,
@@ -79,8 +79,6 @@ namespace OnlineStorage.Services
                     Share = System.IO.FileShare.Read,
                 })
             };
-
-            return content;
         }
 
         public async Task<FileMetadata> LoadFileMetadata(Guid fileId, string requestorName, string applicationName = null, CancellationToken cancellationToken = default)

@@ -26,11 +26,9 @@ namespace OnlineStorage.Http.Embedded
             {
                // Passes a null application name when no configuration value is set, leaving the
                // fallback to the shared handler.
-               var response = await OnlineStorage.Http.Handlers.DownloadFileHandler.DownloadFile(
+               return await OnlineStorage.Http.Handlers.DownloadFileHandler.DownloadFile(
                   fileId, configuration.Value?.ApplicationName, context, onlineStorage,
                   contentTypeProvider, cancellation);
-
-               return response;
             });
 
          if (requireAuthorization)

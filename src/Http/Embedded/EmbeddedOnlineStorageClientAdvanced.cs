@@ -25,7 +25,7 @@ namespace OnlineStorage.Http.Embedded
          };
 
          var response = await _onlineStorage.SendRequest<DownloadFileResponse>(request, cancellationToken);
-         var result = new FileContentWithMetadata()
+         return new FileContentWithMetadata()
          {
             Id = fileId,
             Name = response.FileMetadata.Name,
@@ -42,8 +42,6 @@ namespace OnlineStorage.Http.Embedded
                Share = FileShare.ReadWrite
             })
          };
-
-         return result;
       }
 
       /// <summary>

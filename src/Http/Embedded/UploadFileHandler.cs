@@ -112,12 +112,10 @@ internal class UploadFileHandler
                 cancellation);
         }
 
-        var result = new FileId
+        return new FileId
         {
             Id = fileMetadata.Id
         };
-
-        return result;
     }
 
     /// <summary>
