@@ -16,17 +16,17 @@ public class FileInfo
     /// Состояние файла
     /// </summary>
     /// <remarks>
-    /// Если записи файла не существует физически, то вернётся состояние <see cref="FileState.Unknow"/>
+    /// Если записи файла не существует физически, то вернётся состояние <see cref="FileState.NotFound"/>
     /// </remarks>
     public required FileState State { get; init; }
 
     /// <summary>
-    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Normal"/>
+    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Active"/>
     /// </summary>
     public FileMetadata? Metadata { get; init; }
 
     /// <summary>
-    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.Deleted"/>
+    /// Данные файла (при значении <see cref="State"/> = <see cref="FileState.RecycleBin"/>
     /// </summary>
     public DeletedFileMetadata? DeletedMetadata { get; init; }
 
